@@ -172,9 +172,9 @@ public class Tests : IDisposable {
         Assert.False(p.Visible || p.IsDisposed);
     }
 
-    // A focused 960x600 window at (100, 50) scales by 0.5: a 53-pixel badge, 453 in from its left, 30 + 18 down.
+    // A focused 1152x700 window at (100, 50) scales by 0.6: a 63-pixel badge, 544 in from its left, 26 + 22 down.
     static Form Focused() {
-        var f = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Location = new Point(100, 50), ClientSize = new Size(960, 600) };
+        var f = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Location = new Point(100, 50), ClientSize = new Size(1152, 700) };
         f.Show();
         Application.DoEvents();
         var d = XOpenDisplay(IntPtr.Zero);
@@ -190,8 +190,8 @@ public class Tests : IDisposable {
             var badge = Get<Form>(Panel(Me, stdin), "badge");
             stdin.Q.Add("show");
             // The first show may place the window by default; the next tick moves it into place.
-            Pump(() => badge.Visible && badge.Left == 553);
-            Assert.Equal(new Rectangle(553, 98, 53, 53), badge.Bounds);
+            Pump(() => badge.Visible && badge.Left == 644);
+            Assert.Equal(new Rectangle(644, 98, 63, 63), badge.Bounds);
             badge.Hide();
         }
     }
@@ -207,7 +207,7 @@ public class Tests : IDisposable {
                     (() => stdin.Q.Add("hide"), () => stdin.Q.Add("show")),
                     (() => stdin.Q.Add("menu"), () => p.Close()),
                     (() => pid.SetValue(p, 1), () => pid.SetValue(p, Me)),
-                    (() => target.Height = 299, () => target.Height = 600)}) {
+                    (() => target.Height = 299, () => target.Height = 700)}) {
                 Pump(() => badge.Visible);
                 Assert.True(badge.Visible);
                 on();
