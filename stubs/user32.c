@@ -41,7 +41,7 @@ int GetWindowThreadProcessId(Window w, int *pid) {
     long n;
     *pid = 0;
     if (!display() || !w || XResQueryClientIds(d, 1, &spec, &n, &ids) != Success) return 0;
-    for (long i = 0; i < n && !*pid; i++) if (XResGetClientPid(&ids[i]) > 0) *pid = XResGetClientPid(&ids[i]);
+    for (long i = 0; i < n && !*pid; i++) { pid_t p = XResGetClientPid(&ids[i]); if (p > 0) *pid = p; }
     XResClientIdsDestroy(n, ids);
     return *pid;
 }
