@@ -67,7 +67,7 @@ class PanelRadio : Form {
             keys[i].Click += (s, e) => { capture = n; RefreshKeys(); info.Text = "Pulsa una tecla o Ratón 4/5. Esc cancela."; };
             // Side mouse buttons are stored as codes 5 and 6 and go to whichever row is capturing;
             // when no row is capturing, Assign ignores them.
-            keys[i].MouseDown += (s, e) => { if (e.Button == MouseButtons.XButton1) Assign(5); if (e.Button == MouseButtons.XButton2) Assign(6); };
+            keys[i].MouseDown += (s, e) => { if (e.Button == MouseButtons.XButton1) Assign((int)Keys.XButton1); if (e.Button == MouseButtons.XButton2) Assign((int)Keys.XButton2); };
             if (i != 0) {
                 var c = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(302, y + 3), Width = 137 };
                 c.Items.AddRange(buttons);
@@ -136,11 +136,11 @@ class PanelRadio : Form {
 
     void RefreshKeys() {
         for (int i = 0; i < 7; i++) {
-            int v = data[i];
+            var v = (Keys)data[i];
             // A few codes get fixed labels, including 5 and 6 for the mouse side buttons; every
             // other code shows its Keys name.
-            keys[i].Text = capture == i ? "Pulsa tecla…" : v == 221 ? "]" : v == 219 ? "[" : v == 6 ? "Ratón 5" : v == 5 ? "Ratón 4" :
-                v == 220 ? "\\" : v == 34 ? "Av Pág" : v == 33 ? "Re Pág" : ((Keys)v).ToString();
+            keys[i].Text = capture == i ? "Pulsa tecla…" : v == Keys.OemCloseBrackets ? "]" : v == Keys.OemOpenBrackets ? "[" : v == Keys.XButton2 ? "Ratón 5" :
+                v == Keys.XButton1 ? "Ratón 4" : v == Keys.OemPipe ? "\\" : v == Keys.PageDown ? "Av Pág" : v == Keys.PageUp ? "Re Pág" : v.ToString();
             keys[i].BackColor = capture == i ? pink : Color.FromArgb(51, 51, 64);
             if (i < 6) pads[i].SelectedIndex = data[i + 7];
         }
@@ -150,7 +150,8 @@ class PanelRadio : Form {
         if (capture < 0) return;
         if (code == (int)Keys.Escape) { capture = -1; RefreshKeys(); return; }
         // Rejected codes leave capture set, so the row keeps waiting for another key.
-        if (new[] {16, 17, 18, 91, 92, 160, 161, 162, 163, 164, 165}.Contains(code) || code < 1 || code > 254) return;
+        if (new[] {Keys.ShiftKey, Keys.ControlKey, Keys.Menu, Keys.LWin, Keys.RWin, Keys.LShiftKey, Keys.RShiftKey, Keys.LControlKey, Keys.RControlKey,
+                Keys.LMenu, Keys.RMenu}.Contains((Keys)code) || code < 1 || code > 254) return;
         // A code already used by another row is swapped: if the capturing row 1 holds 221 and 220
         // is pressed while row 3 holds it, row 3 gets 221 and row 1 gets 220.
         int repeated = Array.IndexOf(data, code, 0, 7);
@@ -163,7 +164,7 @@ class PanelRadio : Form {
 
     protected override bool ProcessCmdKey(ref Message msg, Keys kd) {
         // Masking drops the modifier bits, so Shift plus a key gives the plain key code.
-        int k = (int)kd & 0xffff;
+        int k = (int)(kd & Keys.KeyCode);
         if (capture >= 0) { Assign(k); return true; }
         if (k == (int)Keys.Escape || k == data[0]) { Dismiss(); return true; }
         return base.ProcessCmdKey(ref msg, kd);
