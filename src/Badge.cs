@@ -3,7 +3,6 @@
  * fit, with lime pixels see-through; showing it does not take focus from the active window.
  */
 using System.Drawing;
-using System.Reflection;
 using System.Windows.Forms;
 
 internal class Badge : Form {

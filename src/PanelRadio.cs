@@ -101,7 +101,7 @@ class PanelRadio : Form {
         poll.Start();
         // Reading Handle creates the window handle, which BeginInvoke from the reader thread needs
         // even though the form has never been shown.
-        var handle = Handle;
+        _ = Handle;
         new Thread(() => {
             string line;
             // ReadLine returns null when standard input ends, and the message loop is then ended
